@@ -143,7 +143,7 @@ internal sealed class LootController
             // The first container that keeps items stops the player's actions and warns with the
             // message that matches whether a trunk exists. The remaining due containers are left
             // untouched.
-            if (Run.Took(containerId, stacks) == TakeOutcome.LeftItems)
+            if (Run.Took(containerId, stacks) == TakeOutcome.StorageFull)
             {
                 _store.Stop();
                 _log($"container {containerId} kept {stacks} stacks: storage full, run stopped");
