@@ -65,6 +65,8 @@ public sealed class JobTests(LoadedMod mod)
 
     private static bool BagWindowOpen => ReduxUISystem.Instance.IsUIActive(Il2CppType.Of<WebUI_BackpackUI>());
 
+    private static IEnumerable<(ToastKind, string)> ShownToasts => Toasts.Shown.Select(toast => (toast.Kind, toast.Message));
+
     private static (ToastKind, string) Toast(ToastKind kind, Core.Text text, bool chinese = false) => (kind, text.Pick(chinese));
 
     [Fact]
@@ -138,7 +140,7 @@ public sealed class JobTests(LoadedMod mod)
         Entry.Click();
         ExampleStore.RunUntilEnded(from);
 
-        Assert.Equal([Toast(ToastKind.Info, Core.Texts.Started(2, 1))], Toasts.Shown.Select(toast => (toast.Kind, toast.Message)));
+        Assert.Equal([Toast(ToastKind.Info, Core.Texts.Started(2, 1))], ShownToasts);
         Assert.Equal(["press: mode 1; 6 actions, 2 searches, 1 interactions, 0 containers searched before", "run ended: done"], LogSince(from));
         // Near shelf, then the vending machine, then the far shelf: the walk ends at the far shelf.
         Assert.Equal((8f, 0f), (RolePosition.x, RolePosition.z));
@@ -157,7 +159,7 @@ public sealed class JobTests(LoadedMod mod)
         Assert.Empty(Stacks(ExampleStore.SearchedShelf));
         ExampleStore.RunUntilEnded(from);
 
-        Assert.Equal([Toast(ToastKind.Info, Core.Texts.Started(3, 1))], Toasts.Shown.Select(toast => (toast.Kind, toast.Message)));
+        Assert.Equal([Toast(ToastKind.Info, Core.Texts.Started(3, 1))], ShownToasts);
         Assert.Equal(
             ["press: mode 2; 6 actions, 2 searches, 1 interactions, 1 containers searched before",
              "closed a bag window that showed after its container was emptied",
@@ -190,7 +192,7 @@ public sealed class JobTests(LoadedMod mod)
         Entry.Click();
         Frames(60);
         Assert.Contains($"container {ExampleStore.NearShelf} kept 1 stacks: storage full, run stopped", LogSince(from));
-        Assert.Equal(Toast(ToastKind.Warning, Core.Texts.BagFull), Toasts.Shown.Select(toast => (toast.Kind, toast.Message)).Last());
+        Assert.Equal(Toast(ToastKind.Warning, Core.Texts.BagFull), ShownToasts.Last());
         Assert.False(World._ActionManager.HasActionWithTarget(ExampleStore.Role, ExampleStore.FarShelf));
         Assert.False(OrderPatch.Run.IsActive);
 
@@ -199,7 +201,7 @@ public sealed class JobTests(LoadedMod mod)
         Frames(100);
         Assert.Equal(
             [Toast(ToastKind.Info, Core.Texts.Started(3, 1)), Toast(ToastKind.Warning, Core.Texts.TrunkAndBagFull)],
-            Toasts.Shown.Select(toast => (toast.Kind, toast.Message)));
+            ShownToasts);
         Assert.Equal(["canned food", "water"], Stacks(ExampleStore.FarShelf));
     }
 
@@ -259,7 +261,7 @@ public sealed class JobTests(LoadedMod mod)
         role.DoLeadingRoleActionCache();
 
         Assert.Equal("run ended: the actions could not be lined up", LogSince(from)[^1]);
-        Assert.Equal([Toast(ToastKind.Error, Core.Texts.Failed)], Toasts.Shown.Select(toast => (toast.Kind, toast.Message)));
+        Assert.Equal([Toast(ToastKind.Error, Core.Texts.Failed)], ShownToasts);
         Assert.False(World._ActionManager.HasActionWithTarget(ExampleStore.Role, ExampleStore.NearShelf));
         Assert.False(OrderPatch.Run.IsActive);
     }
@@ -289,7 +291,7 @@ public sealed class JobTests(LoadedMod mod)
         Entry.Click();
         Entry.Click();
         Assert.Equal([Toast(ToastKind.Info, Core.Texts.NoGame), Toast(ToastKind.Info, Core.Texts.NoGame)],
-                     Toasts.Shown.Select(toast => (toast.Kind, toast.Message)));
+                     ShownToasts);
         Assert.Single(LogSince(from), line => line.StartsWith("place check failed (each kind reported once)"));
 
         from = ExampleStore.Log().Length;
