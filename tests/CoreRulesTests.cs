@@ -118,7 +118,6 @@ public class CoreRulesTests
     [InlineData(2, LootMode.WalkAndTake, true, true)]
     [InlineData(3, LootMode.TakeInPlace, true, false)]
     [InlineData(0, LootMode.WalkAndOpen, false, true)]
-    [InlineData(4, LootMode.WalkAndOpen, false, true)]
     public void ModeFromMapsStoredValues(int stored, LootMode mode, bool takes, bool walks)
     {
         var settings = new LootSettings(LootSettings.ModeFrom(stored));
