@@ -36,8 +36,8 @@ internal sealed class GameStore
         var world = GameSingleton.Existing<BattleLogicWorld>();
         if (world?._AgentManager?.GetLeadingRole() is null) return false;
 
-        var map = world._GameTimeManager;
-        return map is not null && map.WorldStateType == WorldStateType.BeforeDisaster;
+        var time = world._GameTimeManager;
+        return time is not null && time.WorldStateType == WorldStateType.BeforeDisaster;
     }
 
     public Place Locate()
@@ -51,8 +51,8 @@ internal sealed class GameStore
             if (world is null || agents?.GetLeadingRole() is null || GameSingleton.Existing<ConfigManager>() is null)
                 return Place.NoGame;
 
-            var map = world._GameTimeManager;
-            if (map is null || map.WorldStateType != WorldStateType.BeforeDisaster) return Place.AfterDisaster;
+            var time = world._GameTimeManager;
+            if (time is null || time.WorldStateType != WorldStateType.BeforeDisaster) return Place.AfterDisaster;
 
             // Home versus store depends only on whether the current map id is a home map; every
             // other map counts as a store.
@@ -90,9 +90,9 @@ internal sealed class GameStore
         var playerMap = ExploreSearchStateManager.GetCurrentMapId();
         for (var i = 0; i < furniture.Count; i++)
         {
-            var item = furniture[i];
+            var piece = furniture[i];
             // Hidden, disabled or dead furniture is dropped before any config lookup.
-            if (item is null || !item.IsShow || !item.FuncOpen || item.IsDead) continue;
+            if (piece is null || !piece.IsShow || !piece.FuncOpen || piece.IsDead) continue;
 
             // Each piece gets its own try, so one failing piece is logged once and skipped while
             // the rest are still read.
@@ -100,9 +100,9 @@ internal sealed class GameStore
             {
                 // Only furniture within the same floor scope as the player's current map belongs
                 // to this store.
-                if (!config.IsSameFloorScope(playerMap, item.MapConfigId))
+                if (!config.IsSameFloorScope(playerMap, piece.MapConfigId))
                     continue;
-                var read = ReadFurniture(item, config, items);
+                var read = ReadFurniture(piece, config, items);
                 if (read is not null) found.Add(read);
             }
             catch (Exception ex)
