@@ -331,22 +331,22 @@ internal sealed class GameStore
         if (_funcKinds.TryGetValue(func.ID, out var hit)) return hit;
 
         var actions = func.ActionIds;
-        var takesTrunk = false;
-        var awayFromStore = actions is not null && actions.Count > 0;
-        // awayFromStore starts true only for a non-empty action list, and stays true only if every
-        // action exists with During above 0. takesTrunk turns true if any single action has the
+        var opensBag = false;
+        var allActionsTimed = actions is not null && actions.Count > 0;
+        // allActionsTimed starts true only for a non-empty action list, and stays true only if every
+        // action exists with During above 0. opensBag turns true if any single action has the
         // OpenBagEffect id and a positive During.
         for (var i = 0; actions is not null && i < actions.Count; i++)
         {
             var action = config.Get_Config_Action(actions[i]);
-            awayFromStore &= action is not null && action.During > 0;
-            takesTrunk |= action is not null && action.EffectConfigID == OpenBagEffect && action.During > 0;
+            allActionsTimed &= action is not null && action.During > 0;
+            opensBag |= action is not null && action.EffectConfigID == OpenBagEffect && action.During > 0;
         }
 
         // Example: two actions with During 3 and 5, RewardSetId 12, DailyMax 2,
         // VisibilityConditionSetId 0 and another chapter make a Reward. The same function with
         // DailyMax 0 is Other.
-        var reward = awayFromStore &&
+        var reward = allActionsTimed &&
                      func.RewardSetId > 0 &&
                      func.DailyMax > 0 &&
                      func.VisibilityConditionSetId == 0 &&
@@ -354,7 +354,7 @@ internal sealed class GameStore
                      func.Chapter != AfterDisasterChapter;
 
         // Search wins when a function qualifies as both Search and Reward.
-        var kind = takesTrunk ? FuncKind.Search : reward ? FuncKind.Reward : FuncKind.Other;
+        var kind = opensBag ? FuncKind.Search : reward ? FuncKind.Reward : FuncKind.Other;
         _funcKinds[func.ID] = kind;
         return kind;
     }
