@@ -36,7 +36,7 @@ public static class RunPlanner
         var actions = new List<QueuedAction>();
         var searched = new List<long>();
         // Counts queued non-search funcs; IsDue lets only rewards through besides searches.
-        var handed = 0;
+        var rewards = 0;
         foreach (var (furniture, funcs) in WalkingOrder(visits, from))
         {
             foreach (var func in funcs)
@@ -54,12 +54,12 @@ public static class RunPlanner
                 }
                 else
                 {
-                    handed++;
+                    rewards++;
                 }
             }
         }
 
-        return new RunPlan(actions, searched, handed, leftovers);
+        return new RunPlan(actions, searched, rewards, leftovers);
     }
 
     /// <summary>
