@@ -7,7 +7,6 @@
  */
 using System.Linq;
 using ExiledToolkit;
-using GameCore.HotUpdate.ReduxUI;
 using LootAllPreDisaster.Core;
 
 namespace LootAllPreDisaster.Adapters;
@@ -94,13 +93,12 @@ internal sealed class LootController
 
     private void Begin(RunPlan plan, LootSettings settings)
     {
-        var run = new LootRun(plan, settings);
         _log(
             $"press: mode {(int)settings.Mode}; {plan.Queue.Count} actions, {plan.Searches.Count} searches, " +
             $"{plan.Rewards} interactions, {plan.Leftovers.Count} containers searched before"
         );
         OrderPatch.RoleId = _store.RoleId();
-        Run = run;
+        Run = new LootRun(plan, settings);
 
         // Containers due at once are emptied before any action is lined up. If storage is already
         // full, the queue never starts.
@@ -157,11 +155,10 @@ internal sealed class LootController
 
     private void CloseEmptiedWindow(float now)
     {
-        var run = Run;
         if (_window.ShouldClose(
                 _store.IsBagScreenOpen,
-                run.WasTakenFrom,
-                containerId => run.DueForTake(_store.IsSearched).Contains(containerId),
+                Run.WasTakenFrom,
+                containerId => Run.DueForTake(_store.IsSearched).Contains(containerId),
                 now
             )) CloseBagScreen();
     }
