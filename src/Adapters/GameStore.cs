@@ -56,8 +56,7 @@ internal sealed class GameStore
 
             // Home versus store depends only on whether the current map id is a home map; every
             // other map counts as a store.
-            var atHome = agents.IsHomeMap(ExploreSearchStateManager.GetCurrentMapId());
-            return atHome ? Place.Home : Place.Store;
+            return agents.IsHomeMap(ExploreSearchStateManager.GetCurrentMapId()) ? Place.Home : Place.Store;
         }
         catch (Exception ex)
         {
@@ -264,8 +263,7 @@ internal sealed class GameStore
 
     private StoreFurniture? ReadFurniture(Furniture furniture, ConfigManager config, ItemManager items)
     {
-        var id = furniture.AgentConfigId;
-        var def = config.Get_Config_Furniture(id);
+        var def = config.Get_Config_Furniture(furniture.AgentConfigId);
         var funcIds = def?.FurnitureFunc;
         // Furniture whose config is missing or lists no functions is left out entirely.
         if (def is null || funcIds is null || funcIds.Count == 0) return null;
